@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using GameVisionAssist.Services;
 using OpenCvSharp;
+using SharpDX;
 using SharpDX.Direct3D;
 using SharpDX.Direct3D11;
 using Windows.Graphics.Capture;
