@@ -90,8 +90,7 @@ public sealed class WgcCapture : IDisposable
                 box = _device.ImmediateContext.MapSubresource(_staging, 0, MapMode.Read, MapFlags.None);
                 try
                 {
-                    var marshalResult = DwmGetWindowAttribute(_hwnd, 9 /* DWMWA_EXTENDED_FRAME_BOUNDS */, out var frameBounds, Marshal.SizeOf<NativeRect>());
-                    Marshal.ThrowExceptionForHR(marshalResult);
+                    Marshal.ThrowExceptionForHR(DwmGetWindowAttribute(_hwnd, 9 /* DWMWA_EXTENDED_FRAME_BOUNDS */, out var frameBounds, Marshal.SizeOf<NativeRect>()));
                     var crop = WindowCaptureGeometry.ClientCrop(clientLeft, clientTop, clientWidth, clientHeight,
                         frameBounds.Left, frameBounds.Top, frame.ContentSize.Width, frame.ContentSize.Height);
                     using var bgra = Mat.FromPixelData(_staging.Description.Height, _staging.Description.Width, MatType.CV_8UC4, box.DataPointer, box.RowPitch);
