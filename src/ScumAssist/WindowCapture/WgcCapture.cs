@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using GameVisionAssist.Services;
 using OpenCvSharp;
-using SharpDX;
 using SharpDX.Direct3D;
 using SharpDX.Direct3D11;
 using Windows.Graphics.Capture;
@@ -77,7 +76,6 @@ public sealed class WgcCapture : IDisposable
             var access = frame.Surface.As<IDirect3DDxgiInterfaceAccess>();
             var textureId = typeof(Texture2D).GUID; access.GetInterface(ref textureId, out var textureAbi);
             var gpuTexture = new Texture2D(textureAbi);
-            DataBox box;
             try
             {
                 _staging ??= new Texture2D(_device, new Texture2DDescription
@@ -87,7 +85,7 @@ public sealed class WgcCapture : IDisposable
                     CpuAccessFlags = CpuAccessFlags.Read, BindFlags = BindFlags.None, OptionFlags = ResourceOptionFlags.None
                 });
                 _device.ImmediateContext.CopyResource(gpuTexture, _staging);
-                box = _device.ImmediateContext.MapSubresource(_staging, 0, MapMode.Read, MapFlags.None);
+                var box = _device.ImmediateContext.MapSubresource(_staging, 0, MapMode.Read, MapFlags.None);
                 try
                 {
                     Marshal.ThrowExceptionForHR(DwmGetWindowAttribute(_hwnd, 9 /* DWMWA_EXTENDED_FRAME_BOUNDS */, out var frameBounds, Marshal.SizeOf<NativeRect>()));
